@@ -15,4 +15,8 @@ public sealed record ModelProfile(string Id, string ServiceId, string ModelId, I
 /// Required defaults to false, so a descriptor is optional unless stated.
 /// </summary>
 public sealed record ManagedFileDescriptor(string RelativePath, ManagedFileKind Kind, bool Required = false);
+/// <summary>
+/// auth.json is Authentication, config.toml Configuration.
+/// </summary>
+public enum ManagedFileKind { Authentication, Configuration }
 }

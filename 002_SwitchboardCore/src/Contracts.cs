@@ -17,6 +17,11 @@ namespace Switchboard.Core
         bool WillBePresent,
         string? Detail = null);
 
+    /// <summary>
+    /// Missing means the file will be absent afterwards, as when a backup recorded it absent.
+    /// </summary>
+    public enum FileChangeState { NoChange, WouldCreate, WouldUpdate, Missing }
+
     public sealed record BackupRecord(
         string Id,
         DateTimeOffset CreatedAt,

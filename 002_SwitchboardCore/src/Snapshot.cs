@@ -24,6 +24,11 @@ public sealed record DiagnosticSnapshot(
     string? InstallationError = null);
 
 /// <summary>
+/// Ready means the desktop client is not running, so its files may be written.
+/// </summary>
+public enum DesktopRuntimeState { Unknown, Ready, Running }
+
+/// <summary>
 /// UnavailableBackups may be null rather than empty, so readers must handle both. Every Current*Id
 /// may also be null when nothing is selected.
 /// </summary>

@@ -53,6 +53,8 @@ public sealed record PreviewResult(
     public bool IsExpired => DateTimeOffset.UtcNow >= ExpiresAt;
 }
 
+public enum PreviewOperation { Change, Restore }
+
 /// <summary>Result of applying an approved preview.</summary>
 public sealed record ApplyResult(
     bool Success,

@@ -1,0 +1,92 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Switchboard.Core;
+using Xunit;
+
+// The desktop stand-in is one process name for the whole machine, so no two tests run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Switchboard.Tests;
+
+/// <summary>
+/// A client home and a private data folder under the temporary folder; the DPAPI stand-in keeps
+/// its key there too, never in the real home.
+/// </summary>
+internal sealed class Sandbox : IDisposable
+{
+    public const string Auth = """{"OPENAI_API_KEY":null,"tokens":{"account_id":"acct-1","access_token":"token-1"}}""";
+    public const string RelayConfig = """
+        model = "gpt-5"
+        model_provider = "relay"
+
+        [model_providers.relay]
+        name = "Relay"
+        base_url = "https://relay.invalid/v1"
+        wire_api = "responses"
+        requires_openai_auth = true
+        """;
+    private readonly List<Process> _started = new();
+
+    [ModuleInitializer]
+    internal static void KeepStandInKeysOutOfHome()
+        => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("switchboard-keys-").FullName);
+
+    public Sandbox()
+    {
+        Root = Directory.CreateTempSubdirectory("switchboard-").FullName;
+        Home = Path.Combine(Root, "home");
+        Data = Path.Combine(Root, "data");
+        Directory.CreateDirectory(Home);
+    }
+
+    public string Root { get; }
+    public string Home { get; }
+    public string Data { get; }
+
+    public static string Desktop { get; } = FindStub(Path.Combine("stubs", "desktop", "ChatGPT"));
+
+    public static string FindStub(string relative)
+    {
+        for (var folder = AppContext.BaseDirectory; folder is not null; folder = Path.GetDirectoryName(folder))
+            if (File.Exists(Path.Combine(folder, relative)) || Directory.Exists(Path.Combine(folder, relative)))
+                return Path.Combine(folder, relative);
+        throw new FileNotFoundException(relative);
+    }
+
+    public SwitchboardEngine Engine(string? desktop = null) => new(Home, Data, desktop ?? Desktop);
+
+    public void Write(string name, string text) => File.WriteAllText(Path.Combine(Home, name), text);
+
+    public string Read(string name) => File.ReadAllText(Path.Combine(Home, name));
+
+    public bool Exists(string name) => File.Exists(Path.Combine(Home, name));
+
+    public static byte[] Bytes(string text) => Encoding.UTF8.GetBytes(text);
+
+    public static string Text(byte[] bytes) => Encoding.UTF8.GetString(bytes);
+
+    /// <summary>Starts the desktop stand-in and waits until its process name can be seen.</summary>
+    public Process StartDesktop()
+    {
+        var process = Process.Start(new ProcessStartInfo(Desktop) { UseShellExecute = false })!;
+        _started.Add(process);
+        for (var i = 0; i < 50 && Process.GetProcessesByName("ChatGPT").All(p => p.Id != process.Id); i++) Thread.Sleep(100);
+        return process;
+    }
+
+    /// <summary>Ends stand-ins that appeared since the given ids were taken, as a launch started them.</summary>
+    public static void EndDesktopsExcept(IReadOnlySet<int> before)
+    {
+        foreach (var process in Process.GetProcessesByName("ChatGPT").Where(p => !before.Contains(p.Id)))
+            process.Kill(true);
+    }
+
+    public static IReadOnlySet<int> RunningDesktops() => Process.GetProcessesByName("ChatGPT").Select(p => p.Id).ToHashSet();
+
+    public void Dispose()
+    {
+        foreach (var process in _started.Where(p => !p.HasExited)) process.Kill(true);
+        Directory.Delete(Root, true);
+    }
+}
