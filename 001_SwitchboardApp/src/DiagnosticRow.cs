@@ -7,3 +7,5 @@ public sealed record DiagnosticRow(
     string Label,
     string Value,
     DiagnosticSeverity Severity);
+
+public enum DiagnosticSeverity { Neutral, Success, Warning }

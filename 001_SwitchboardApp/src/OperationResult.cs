@@ -15,3 +15,6 @@ public sealed record OperationResult(
     bool HasWarning = false,
     string? RecoveryBackupId = null,
     IReadOnlyList<string>? RecoveryFiles = null);
+
+/// <summary>What the window offers after the result: OpenChatGptDownload opens the download page.</summary>
+public enum OperationNextAction { None, OpenChatGptDownload }

@@ -7,4 +7,6 @@ public sealed record PreviewRow(
     string Label,
     string Before,
     string After,
-    PreviewImpact Impact);
+    PreviewImpact Impact = PreviewImpact.Changed);
+
+public enum PreviewImpact { Neutral, Added, Changed, Warning }

@@ -88,7 +88,7 @@ namespace Switchboard.App
                     pipeSecurity.SetOwner(_user);
                     pipeSecurity.AddAccessRule(new PipeAccessRule(
                         _user, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                    using var pipe = new NamedPipeServerStream(
+                    using var pipe = NamedPipeServerStreamAcl.Create(
                         _pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 1024, 1024, pipeSecurity);
                     await pipe.WaitForConnectionAsync(_stop.Token);
                     using var handshake = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);

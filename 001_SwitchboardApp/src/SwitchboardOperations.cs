@@ -6,6 +6,9 @@ namespace Switchboard.App
     /// </summary>
     public abstract record SwitchboardOperation(string Kind);
 
+    /// <summary>What a capture does when an equal profile is already saved.</summary>
+    public enum AccountDuplicateChoice { SaveAsNew, UpdateExisting, Cancel }
+
     public sealed record AddAccountOperation(
         string? DisplayName,
         AccountDuplicateChoice DuplicateChoice = AccountDuplicateChoice.SaveAsNew) : SwitchboardOperation("add-account");

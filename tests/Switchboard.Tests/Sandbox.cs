@@ -1,6 +1,6 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Text;
+using Switchboard.App;
 using Switchboard.Core;
 using Xunit;
 
@@ -10,8 +10,8 @@ using Xunit;
 namespace Switchboard.Tests;
 
 /// <summary>
-/// A client home and a private data folder under the temporary folder; the DPAPI stand-in keeps
-/// its key there too, never in the real home.
+/// A client home and a private data folder under the temporary folder. XDG_DATA_HOME points there
+/// too, so the DPAPI stand-in's key and the App's own data never reach the real home.
 /// </summary>
 internal sealed class Sandbox : IDisposable
 {
@@ -28,16 +28,13 @@ internal sealed class Sandbox : IDisposable
         """;
     private readonly List<Process> _started = new();
 
-    [ModuleInitializer]
-    internal static void KeepStandInKeysOutOfHome()
-        => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("switchboard-keys-").FullName);
-
     public Sandbox()
     {
         Root = Directory.CreateTempSubdirectory("switchboard-").FullName;
         Home = Path.Combine(Root, "home");
-        Data = Path.Combine(Root, "data");
+        Data = Path.Combine(Root, "xdg", "CodexSwitchboard");
         Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "xdg"));
     }
 
     public string Root { get; }
@@ -55,6 +52,14 @@ internal sealed class Sandbox : IDisposable
     }
 
     public SwitchboardEngine Engine(string? desktop = null) => new(Home, Data, desktop ?? Desktop);
+
+    /// <summary>The adapter over the default engine, as App.OnStartup builds it.</summary>
+    public EngineSwitchboardCoreAdapter Adapter(string? desktop = null)
+    {
+        Environment.SetEnvironmentVariable("CODEX_HOME", Home);
+        Environment.SetEnvironmentVariable("SWITCHBOARD_DESKTOP", desktop ?? Desktop);
+        return new EngineSwitchboardCoreAdapter(SwitchboardEngine.CreateDefault());
+    }
 
     public void Write(string name, string text) => File.WriteAllText(Path.Combine(Home, name), text);
 
@@ -87,6 +92,8 @@ internal sealed class Sandbox : IDisposable
     public void Dispose()
     {
         foreach (var process in _started.Where(p => !p.HasExited)) process.Kill(true);
+        Environment.SetEnvironmentVariable("CODEX_HOME", null);
+        Environment.SetEnvironmentVariable("SWITCHBOARD_DESKTOP", null);
         Directory.Delete(Root, true);
     }
 }
