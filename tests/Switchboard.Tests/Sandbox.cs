@@ -87,6 +87,13 @@ internal sealed class Sandbox : IDisposable
             process.Kill(true);
     }
 
+    public static int FreePort()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
     public static IReadOnlySet<int> RunningDesktops() => Process.GetProcessesByName("ChatGPT").Select(p => p.Id).ToHashSet();
 
     public void Dispose()
@@ -94,6 +101,7 @@ internal sealed class Sandbox : IDisposable
         foreach (var process in _started.Where(p => !p.HasExited)) process.Kill(true);
         Environment.SetEnvironmentVariable("CODEX_HOME", null);
         Environment.SetEnvironmentVariable("SWITCHBOARD_DESKTOP", null);
+        Environment.SetEnvironmentVariable("SWITCHBOARD_UPDATE_FEED", null);
         Directory.Delete(Root, true);
     }
 }
