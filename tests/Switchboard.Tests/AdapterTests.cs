@@ -8,9 +8,6 @@ namespace Switchboard.Tests;
 /// <summary>One test a job, through the adapter over the default engine as the App builds it.</summary>
 public class AdapterTests
 {
-    private const string OfficialConfig = "model = \"o3\"\n";
-    private const string OtherAuth = """{"tokens":{"account_id":"acct-2"}}""";
-
     private static async Task<OperationResult> Run(EngineSwitchboardCoreAdapter core, SwitchboardOperation operation)
     {
         var preview = await core.PreviewAsync(operation);
@@ -31,8 +28,8 @@ public class AdapterTests
         sandbox.Write("config.toml", Sandbox.RelayConfig);
         var core = sandbox.Adapter();
         await Run(core, new AddAccountOperation("账号"));
-        sandbox.Write("auth.json", OtherAuth);
-        sandbox.Write("config.toml", OfficialConfig);
+        sandbox.Write("auth.json", Sandbox.OtherAuth);
+        sandbox.Write("config.toml", Sandbox.OfficialConfig);
         return (sandbox, core, (await Account(core, "账号")).Id);
     }
 
@@ -70,11 +67,11 @@ public class AdapterTests
         var id = (await Account(core, "账号")).Id;
 
         await Run(core, new UpdateAccountOperation(id, "改名"));
-        sandbox.Write("auth.json", OtherAuth);
+        sandbox.Write("auth.json", Sandbox.OtherAuth);
         Assert.Equal("", (await core.LoadAsync()).CurrentAccountId);
         await Run(core, new RefreshAccountOperation(id, null));
         Assert.Equal(id, (await core.LoadAsync()).CurrentAccountId);
-        Assert.Equal(OtherAuth, (await core.ReadSavedFileAsync(id)).Content);
+        Assert.Equal(Sandbox.OtherAuth, (await core.ReadSavedFileAsync(id)).Content);
 
         await Run(core, new DeleteAccountOperation(id));
         Assert.Empty((await core.LoadAsync()).Accounts);
@@ -85,7 +82,7 @@ public class AdapterTests
     {
         using var sandbox = new Sandbox();
         sandbox.Write("auth.json", Sandbox.Auth);
-        sandbox.Write("config.toml", OfficialConfig);
+        sandbox.Write("config.toml", Sandbox.OfficialConfig);
         using var core = sandbox.Adapter();
         Assert.False((await core.ApplyAsync(new AddRelayOperation("中转"))).Succeeded);
 
@@ -130,8 +127,8 @@ public class AdapterTests
         var config = await core.ReadSavedFileAsync(id, "config.toml");
         Assert.Equal(Sandbox.RelayConfig, config.Content);
         await Assert.ThrowsAsync<InvalidDataException>(() => core.SaveSavedFileAsync(id, "model = ", config.Revision, "config.toml"));
-        await core.SaveSavedFileAsync(id, OfficialConfig, config.Revision, "config.toml");
-        Assert.Equal(OfficialConfig, (await core.ReadSavedFileAsync(id, "config.toml")).Content);
+        await core.SaveSavedFileAsync(id, Sandbox.OfficialConfig, config.Revision, "config.toml");
+        Assert.Equal(Sandbox.OfficialConfig, (await core.ReadSavedFileAsync(id, "config.toml")).Content);
         await Assert.ThrowsAsync<InvalidOperationException>(() => core.SaveSavedFileAsync(id, "{}", config.Revision));
     }
 
@@ -165,7 +162,7 @@ public class AdapterTests
         using var __ = core;
 
         await Run(core, new SwitchRelayOperation(id));
-        Assert.Equal(OtherAuth, sandbox.Read("auth.json"));
+        Assert.Equal(Sandbox.OtherAuth, sandbox.Read("auth.json"));
         Assert.Contains("requires_openai_auth = true", sandbox.Read("config.toml"));
 
         await Run(core, new SwitchGuestOperation(id));
@@ -189,7 +186,7 @@ public class AdapterTests
     public async Task ServicesAndModelsAreKeptAndAppliedAloneOrTogether()
     {
         using var sandbox = new Sandbox();
-        sandbox.Write("config.toml", OfficialConfig);
+        sandbox.Write("config.toml", Sandbox.OfficialConfig);
         using var core = sandbox.Adapter();
         await Run(core, new AddServiceOperation("Mine", "mine", "http://127.0.0.1:9/v1"));
         var service = Assert.Single((await core.LoadAsync()).Services);
@@ -203,7 +200,7 @@ public class AdapterTests
         await Run(core, new ApplyModelOperation(service.Id, "mine-large"));
         Assert.Equal("mine-large", (await core.LoadAsync()).Services.Single().SelectedModel);
 
-        sandbox.Write("config.toml", OfficialConfig);
+        sandbox.Write("config.toml", Sandbox.OfficialConfig);
         await Run(core, new SwitchServiceAndModelOperation(service.Id, "mine-small"));
         var current = (await core.LoadAsync()).Services.Single();
         Assert.Equal((true, "mine-small"), (current.IsCurrent, current.SelectedModel));
@@ -245,7 +242,7 @@ public class AdapterTests
     public async Task ABackupIsCreatedVerifiedImportedAndRestoredDeletingAFileItRecordedAbsent()
     {
         using var sandbox = new Sandbox();
-        sandbox.Write("config.toml", OfficialConfig);
+        sandbox.Write("config.toml", Sandbox.OfficialConfig);
         using var core = sandbox.Adapter();
         await Run(core, new CreateBackupOperation());
         var created = Assert.Single((await core.LoadAsync()).Backups);
@@ -260,7 +257,7 @@ public class AdapterTests
         Assert.True((await core.ApplyAsync(restore)).Succeeded);
 
         Assert.False(sandbox.Exists("auth.json"));
-        Assert.Equal(OfficialConfig, sandbox.Read("config.toml"));
+        Assert.Equal(Sandbox.OfficialConfig, sandbox.Read("config.toml"));
     }
 
     [Fact]
@@ -287,13 +284,13 @@ public class AdapterTests
         }
         finally { Sandbox.EndDesktopsExcept(before); }
 
-        sandbox.Write("auth.json", OtherAuth);
+        sandbox.Write("auth.json", Sandbox.OtherAuth);
         using var uninstalled = sandbox.Adapter(Path.Combine(sandbox.Root, "ChatGPT.exe"));
         var again = new SwitchAccountOperation(id);
         await uninstalled.PreviewAsync(again);
         var refused = await uninstalled.ApplyWithLaunchFeedbackAsync(again, () => Task.CompletedTask);
         Assert.Equal(OperationNextAction.OpenChatGptDownload, refused.NextAction);
-        Assert.Equal(OtherAuth, sandbox.Read("auth.json"));
+        Assert.Equal(Sandbox.OtherAuth, sandbox.Read("auth.json"));
     }
 
     [Fact]
@@ -301,7 +298,7 @@ public class AdapterTests
     {
         using var sandbox = new Sandbox();
         sandbox.Write("auth.json", Sandbox.Auth);
-        sandbox.Write("config.toml", EngineTests.Live);
+        sandbox.Write("config.toml", Sandbox.CustomConfig);
         using var core = sandbox.Adapter();
         var before = Sandbox.RunningDesktops();
         try
@@ -330,7 +327,7 @@ public class AdapterTests
         Assert.True(restore.Ready && await core.CanRestoreLauncherAsync());
         Assert.True((await core.CloseCodexForRestoreAsync(restore.BackupId!, false)).Closed);
         await Run(core, new RestoreLauncherConfigurationOperation(restore.BackupId!));
-        Assert.Equal(EngineTests.Live, sandbox.Read("config.toml"));
+        Assert.Equal(Sandbox.CustomConfig, sandbox.Read("config.toml"));
         Assert.Equal(Sandbox.Auth, sandbox.Read("auth.json"));
 
         await core.LogoutLauncherAsync();

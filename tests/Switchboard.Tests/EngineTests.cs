@@ -6,18 +6,6 @@ namespace Switchboard.Tests;
 /// <summary>The engine's refusals and branches that the adapter tests do not reach.</summary>
 public class EngineTests
 {
-    private const string OfficialConfig = "model = \"o3\"\n";
-    private const string OtherAuth = """{"tokens":{"account_id":"acct-2"}}""";
-    internal const string Live = """
-        model = "o3"
-        model_provider = "mine"
-
-        [model_providers.mine]
-        name = "Mine"
-        base_url = "https://mine.invalid/v1"
-        requires_openai_auth = true
-        """;
-
     /// <summary>A saved account on the relay, then live files of another account on the official provider.</summary>
     private static (Sandbox Sandbox, SwitchboardEngine Engine, AccountProfile Account) SavedAccount()
     {
@@ -26,8 +14,8 @@ public class EngineTests
         sandbox.Write("config.toml", Sandbox.RelayConfig);
         var engine = sandbox.Engine();
         var account = engine.CaptureCurrentAccount("账号", DuplicateAction.Create)!;
-        sandbox.Write("auth.json", OtherAuth);
-        sandbox.Write("config.toml", OfficialConfig);
+        sandbox.Write("auth.json", Sandbox.OtherAuth);
+        sandbox.Write("config.toml", Sandbox.OfficialConfig);
         return (sandbox, engine, account);
     }
 
@@ -99,7 +87,7 @@ public class EngineTests
     public void CloseAsksForConfirmationAndRefusesAChangedLauncherRevision()
     {
         using var sandbox = new Sandbox();
-        sandbox.Write("config.toml", Live);
+        sandbox.Write("config.toml", Sandbox.CustomConfig);
         using var engine = sandbox.Engine();
         var relay = engine.SaveLauncherRelay("中转", "key-one");
         var desktop = sandbox.StartDesktop();

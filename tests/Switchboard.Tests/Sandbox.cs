@@ -26,6 +26,18 @@ internal sealed class Sandbox : IDisposable
         wire_api = "responses"
         requires_openai_auth = true
         """;
+    public const string OtherAuth = """{"tokens":{"account_id":"acct-2"}}""";
+    public const string OfficialConfig = "model = \"o3\"\n";
+    public const string CustomConfig = """
+        model = "o3"
+        model_provider = "mine"
+
+        [model_providers.mine]
+        name = "Mine"
+        base_url = "https://mine.invalid/v1"
+        requires_openai_auth = true
+        """;
+
     private readonly List<Process> _started = new();
 
     public Sandbox()
