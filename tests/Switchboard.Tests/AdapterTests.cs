@@ -58,6 +58,18 @@ public class AdapterTests
     }
 
     [Fact]
+    public async Task TheDataFolderIsNotOpenedOnceItIsGone()
+    {
+        using var sandbox = new Sandbox();
+        using var core = sandbox.Adapter();
+        Directory.Delete(sandbox.Data, true);
+
+        var result = await core.OpenPrivateDataDirectoryAsync();
+
+        Assert.Equal((false, "未打开"), (result.Succeeded, result.Title));
+    }
+
+    [Fact]
     public async Task AnAccountIsSavedRenamedRefreshedAndDeleted()
     {
         using var sandbox = new Sandbox();
