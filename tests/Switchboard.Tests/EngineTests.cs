@@ -6,19 +6,6 @@ namespace Switchboard.Tests;
 /// <summary>The engine's refusals and branches that the adapter tests do not reach.</summary>
 public class EngineTests
 {
-    /// <summary>A saved account on the relay, then live files of another account on the official provider.</summary>
-    private static (Sandbox Sandbox, SwitchboardEngine Engine, AccountProfile Account) SavedAccount()
-    {
-        var sandbox = new Sandbox();
-        sandbox.Write("auth.json", Sandbox.Auth);
-        sandbox.Write("config.toml", Sandbox.RelayConfig);
-        var engine = sandbox.Engine();
-        var account = engine.CaptureCurrentAccount("账号", DuplicateAction.Create)!;
-        sandbox.Write("auth.json", Sandbox.OtherAuth);
-        sandbox.Write("config.toml", Sandbox.OfficialConfig);
-        return (sandbox, engine, account);
-    }
-
     [Fact]
     public void DiagnosticsReportInstallationFilesAndTheRunningClient()
     {
@@ -63,9 +50,13 @@ public class EngineTests
     [Fact]
     public void ApplyIsRefusedAfterAChangeWhileTheClientRunsAndForADiscardedPreview()
     {
-        var (sandbox, engine, account) = SavedAccount();
-        using var _ = sandbox;
-        using var __ = engine;
+        using var sandbox = new Sandbox();
+        sandbox.Write("auth.json", Sandbox.Auth);
+        sandbox.Write("config.toml", Sandbox.RelayConfig);
+        using var engine = sandbox.Engine();
+        var account = engine.CaptureCurrentAccount("账号", DuplicateAction.Create)!;
+        sandbox.Write("auth.json", Sandbox.OtherAuth);
+        sandbox.Write("config.toml", Sandbox.OfficialConfig);
 
         var changed = engine.PreviewSavedProfile(account.Id);
         sandbox.Write("config.toml", "model = \"o4\"\n");
@@ -89,7 +80,8 @@ public class EngineTests
         using var sandbox = new Sandbox();
         sandbox.Write("config.toml", Sandbox.CustomConfig);
         using var engine = sandbox.Engine();
-        var relay = engine.SaveLauncherRelay("中转", "key-one");
+        engine.SaveLauncherRelay("中转", "key-one");
+        var relay = engine.GetLauncherRelayProfile()!;
         var desktop = sandbox.StartDesktop();
 
         var ask = engine.CloseDesktopForRelay(null, null, CancellationToken.None, relay.Id, relay.SnapshotRevision, false);

@@ -53,13 +53,14 @@ internal sealed class Sandbox : IDisposable
     public string Home { get; }
     public string Data { get; }
 
-    public static string Desktop { get; } = FindStub(Path.Combine("stubs", "desktop", "ChatGPT"));
+    /// <summary>The desktop stand-in, found by walking up from the test output to the checkout.</summary>
+    public static string Desktop { get; } = FindDesktop();
 
-    public static string FindStub(string relative)
+    private static string FindDesktop()
     {
+        var relative = Path.Combine("stubs", "desktop", "ChatGPT");
         for (var folder = AppContext.BaseDirectory; folder is not null; folder = Path.GetDirectoryName(folder))
-            if (File.Exists(Path.Combine(folder, relative)) || Directory.Exists(Path.Combine(folder, relative)))
-                return Path.Combine(folder, relative);
+            if (File.Exists(Path.Combine(folder, relative))) return Path.Combine(folder, relative);
         throw new FileNotFoundException(relative);
     }
 
