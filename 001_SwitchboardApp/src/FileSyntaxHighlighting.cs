@@ -13,12 +13,12 @@ namespace Switchboard.App
             // JSON keys and TOML keys get different colours; every other colour is shared by both
             // formats.
             var color = json ? "#9CDCFE" : "#99DACD";
-            // The JSON key rule comes before the string span, so a quoted name followed by a colon
-            // is coloured as a key and not as a plain string. In TOML the triple-quoted spans must
-            // precede the single-quote spans, or a triple quote would open an empty one-line
-            // string.
+            // JSON strings are a rule, not a span: a span starting at the same place would win over
+            // any rule, so the key rule placed first colours a quoted name followed by a colon as a
+            // key and not as a plain string. In TOML the triple-quoted spans must precede the
+            // single-quote spans, or a triple quote would open an empty one-line string.
             var rules = json ? @"<Rule color=""Key"">""(?:\\.|[^""\\])*""(?=\s*:)</Rule>
-<Span color=""String"" begin=""&quot;"" end=""&quot;""><RuleSet><Span begin=""\\"" end=""."" /></RuleSet></Span>
+<Rule color=""String"">""(?:\\.|[^""\\])*""</Rule>
 <Rule color=""Literal"">\b(true|false|null)\b</Rule>
 <Rule color=""Number"">-?\b\d+(\.\d+)?([eE][+-]?\d+)?\b</Rule>" : @"<Span color=""Comment"" begin=""#"" />
 <Span color=""String"" multiline=""true"" begin=""&quot;&quot;&quot;"" end=""&quot;&quot;&quot;""><RuleSet><Span begin=""\\"" end=""."" /></RuleSet></Span>

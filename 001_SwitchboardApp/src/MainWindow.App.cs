@@ -104,9 +104,9 @@ namespace Switchboard.App
                 // Once a release is found, the gate always ends with false: an accepted install
                 // shuts the app down for the installer, and a refusal exits.
                 var accepted = new UpdateDialog(_updater, check.Release, _currentVersion) { Owner = this }.ShowDialog() == true;
-                // The tray is torn down first so it cannot keep the closing window open or stay
-                // behind in the notification area.
-                if (accepted) (Application.Current as App)?.Tray?.PrepareForShutdown();
+                // The tray is torn down first, whether the install was accepted or refused, so it
+                // cannot keep the closing window open or stay behind in the notification area.
+                (Application.Current as App)?.Tray?.PrepareForShutdown();
                 StartupDiagnostics.Write(accepted ? "update.install.requested" : "update.required.exit");
                 DialogResult = false;
             } catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { /* App is inactive/shutting down. */ }

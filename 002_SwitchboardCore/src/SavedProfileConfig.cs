@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using Tomlyn;
+using Tomlyn.Helpers;
 using Tomlyn.Syntax;
 using Tomlyn.Model;
 
@@ -486,14 +487,14 @@ internal static class SavedProfileConfig
     private static bool Same(string[] a, string[] b) => a.SequenceEqual(b, StringComparer.Ordinal);
 
     /// <summary>
-    /// Only bool, int and string can be written. JSON string escaping also forms a valid TOML basic
-    /// string.
+    /// Only bool, int and string can be written. Strings take Tomlyn's basic-string escaping, since
+    /// JSON's surrogate-pair escapes for characters beyond the BMP are not valid TOML.
     /// </summary>
     private static string Scalar(object? value) => value switch
     {
         bool flag => flag ? "true" : "false",
         int number => number.ToString(System.Globalization.CultureInfo.InvariantCulture),
-        string text => JsonSerializer.Serialize(text),
+        string text => TomlFormatHelper.ToString(text, TomlPropertyDisplayKind.Default),
         _ => throw new InvalidDataException("字段类型不受支持。")
     };
 
@@ -502,7 +503,7 @@ internal static class SavedProfileConfig
     /// written quoted.
     /// </summary>
     private static string Key(string value) => value.Length > 0 && value.All(c => c is >= 'a' and <= 'z' or >= 'A' and <= 'Z' or >= '0' and <= '9' or '_' or '-')
-        ? value : JsonSerializer.Serialize(value);
+        ? value : TomlFormatHelper.ToString(value, TomlPropertyDisplayKind.Default);
 
     internal static string EnsureProviderSection(string text, string provider, bool quoteProvider = false)
     {
@@ -519,7 +520,7 @@ internal static class SavedProfileConfig
         // The separator ensures exactly one blank line before the header. Text ending "a = 1\n"
         // gets "\n"; text ending "a = 1" gets "\n\n".
         var separator = text.Length == 0 ? "" : (text.EndsWith(newLine, StringComparison.Ordinal) ? newLine : newLine + newLine);
-        return text + separator + "[model_providers." + (quoteProvider ? JsonSerializer.Serialize(provider) : Key(provider)) + "]" + newLine;
+        return text + separator + "[model_providers." + (quoteProvider ? TomlFormatHelper.ToString(provider, TomlPropertyDisplayKind.Default) : Key(provider)) + "]" + newLine;
     }
 
     internal static string SetValue(string text, string[] path, object? value)
