@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Tomlyn;
@@ -299,7 +300,7 @@ internal static class SavedProfileConfig
         var edited = Encoding.UTF8.GetBytes(text);
         // The intermediate buffer is zeroed whether or not CreateAccapi throws.
         try { return CreateAccapi(edited, apiKey); }
-        finally { FrameworkCryptographicOperations.ZeroMemory(edited); }
+        finally { CryptographicOperations.ZeroMemory(edited); }
     }
 
     public static byte[] CreateAccapi(byte[] current, string apiKey)
@@ -345,7 +346,7 @@ internal static class SavedProfileConfig
         if (!IsAccapiBearerConfiguration(result))
         {
             // The rejected result contains the API key, so it is wiped before throwing.
-            FrameworkCryptographicOperations.ZeroMemory(result);
+            CryptographicOperations.ZeroMemory(result);
             throw new InvalidDataException("中转站配置校验失败。");
         }
         // The spec is read back from the result itself, so the check covers exactly the fields

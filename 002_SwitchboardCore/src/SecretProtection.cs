@@ -23,9 +23,4 @@ namespace Switchboard.Core
     {
         public static string Sha256(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
     }
-
-    internal static class FrameworkCryptographicOperations
-    {
-        public static void ZeroMemory(byte[] bytes) => CryptographicOperations.ZeroMemory(bytes);
-    }
 }

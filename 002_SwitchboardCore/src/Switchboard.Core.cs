@@ -34,7 +34,7 @@ namespace Switchboard.Core
             // Validate runs before Save, so an archive that could not be read back is never
             // published.
             try { foreach(var descriptor in descriptors) { if(!_allowed.Contains(descriptor.RelativePath)) throw new InvalidDataException("不支持的备份文件。"); payload.OriginalPresence[descriptor.RelativePath]=_files.Exists(descriptor.RelativePath); byte[] bytes=_files.Read(descriptor.RelativePath); payload.Contents[descriptor.RelativePath]=bytes; payload.Checksums[descriptor.RelativePath]=Fingerprints.Sha256(bytes); } Validate(payload); Save(payload, ArchivePath(id)); return ToRecord(payload, ArchivePath(id)); }
-            finally { foreach(byte[] content in payload.Contents.Values) FrameworkCryptographicOperations.ZeroMemory(content); }
+            finally { foreach(byte[] content in payload.Contents.Values) CryptographicOperations.ZeroMemory(content); }
         }
         public IReadOnlyList<BackupRecord> List() { return Inventory().Available; }
         public BackupInventory Inventory()
@@ -42,7 +42,7 @@ namespace Switchboard.Core
             SafeFileStore.CheckAncestors(_directory); var available=new List<BackupRecord>(); var unavailable=new List<UnavailableBackup>();
             // A broken archive is listed as unavailable instead of stopping the whole listing.
             // Decrypted contents are cleared right away because only metadata is kept.
-            foreach(string path in Directory.EnumerateFiles(_directory,"*.csb")) try { string id=Path.GetFileNameWithoutExtension(path); var payload=Read(id); available.Add(ToRecord(payload,path)); foreach(byte[] bytes in payload.Contents.Values) FrameworkCryptographicOperations.ZeroMemory(bytes); }
+            foreach(string path in Directory.EnumerateFiles(_directory,"*.csb")) try { string id=Path.GetFileNameWithoutExtension(path); var payload=Read(id); available.Add(ToRecord(payload,path)); foreach(byte[] bytes in payload.Contents.Values) CryptographicOperations.ZeroMemory(bytes); }
                 catch(Exception ex) when(ex is InvalidDataException||ex is IOException||ex is CryptographicException||ex is JsonException||ex is UnauthorizedAccessException){string id=Path.GetFileNameWithoutExtension(path); if(!Regex.IsMatch(id,"^[0-9]{17}-[a-f0-9]{8}$",RegexOptions.CultureInvariant)) id="未识别的备份"; unavailable.Add(new UnavailableBackup(id,ex is UnauthorizedAccessException?"无法读取，需检查权限。":ex is IOException?"文件读取失败，请稍后重试。":"无法解密或完整性校验失败；原文件保留。"));}
             return new BackupInventory(available.OrderByDescending(x=>x.CreatedAt).ToArray(), unavailable);
         }
@@ -87,7 +87,7 @@ namespace Switchboard.Core
         /// Decryption and JSON errors are both reported as InvalidDataException, and the decrypted
         /// JSON is cleared in every case.
         /// </summary>
-        private BackupPayload Decode(byte[] ciphertext) { byte[] bytes=null; try{ bytes=_protector.Unprotect(ciphertext); return JsonSerializer.Deserialize<BackupPayload>(bytes,_json)??throw new InvalidDataException("备份内容无效。"); } catch(Exception ex) when(ex is CryptographicException||ex is JsonException){throw new InvalidDataException("备份无法解密或已损坏。");} finally{if(bytes!=null)FrameworkCryptographicOperations.ZeroMemory(bytes);} }
+        private BackupPayload Decode(byte[] ciphertext) { byte[] bytes=null; try{ bytes=_protector.Unprotect(ciphertext); return JsonSerializer.Deserialize<BackupPayload>(bytes,_json)??throw new InvalidDataException("备份内容无效。"); } catch(Exception ex) when(ex is CryptographicException||ex is JsonException){throw new InvalidDataException("备份无法解密或已损坏。");} finally{if(bytes!=null)CryptographicOperations.ZeroMemory(bytes);} }
         /// <summary>
         /// The four collections must have matching counts with no duplicate paths, at most one
         /// entry per allowed file and at least one file. Each entry is at most 16 MiB, its SHA-256
@@ -98,7 +98,7 @@ namespace Switchboard.Core
         /// Size is checked after encryption, because the archive limit covers the protected bytes
         /// that Read will later load.
         /// </summary>
-        private void Save(BackupPayload payload,string path) { byte[] bytes=JsonSerializer.SerializeToUtf8Bytes(payload,_json);byte[] protectedBytes; try{protectedBytes=_protector.Protect(bytes);}finally{FrameworkCryptographicOperations.ZeroMemory(bytes);} if(protectedBytes.Length>MaxArchiveBytes) throw new InvalidDataException("备份大小超出限制；未发布备份。"); PrivateStorage.Publish(path,protectedBytes,false); }
+        private void Save(BackupPayload payload,string path) { byte[] bytes=JsonSerializer.SerializeToUtf8Bytes(payload,_json);byte[] protectedBytes; try{protectedBytes=_protector.Protect(bytes);}finally{CryptographicOperations.ZeroMemory(bytes);} if(protectedBytes.Length>MaxArchiveBytes) throw new InvalidDataException("备份大小超出限制；未发布备份。"); PrivateStorage.Publish(path,protectedBytes,false); }
         private static BackupRecord ToRecord(BackupPayload p,string path) { return new BackupRecord(p.Id,p.CreatedAt,p.DesktopVersion,p.AdapterVersion,p.RootFingerprint,p.Files,p.OriginalPresence,p.Checksums,path); }
     }
 
@@ -138,11 +138,11 @@ namespace Switchboard.Core
                 }
                 finally
                 {
-                    FrameworkCryptographicOperations.ZeroMemory(buffer);
+                    CryptographicOperations.ZeroMemory(buffer);
                     // GetBuffer is the whole internal array, including the unused capacity, so all
                     // copied bytes are cleared. The ToArray result returned to the caller is not
                     // cleared.
-                    FrameworkCryptographicOperations.ZeroMemory(output.GetBuffer());
+                    CryptographicOperations.ZeroMemory(output.GetBuffer());
                 }
             }
         }
