@@ -480,7 +480,7 @@ public sealed class EngineSwitchboardCoreAdapter : ISwitchboardCore
                     {
                         // The prepared result is removed under the lock, so two concurrent Apply
                         // calls cannot both save the same catalog.
-                        FrameworkCompatibility.Remove(_pendingModelSyncs, operation, out prepared);
+                        _pendingModelSyncs.Remove(operation, out prepared);
                     }
                     if (prepared is null)
                     {
@@ -625,7 +625,7 @@ public sealed class EngineSwitchboardCoreAdapter : ISwitchboardCore
             statusIssues.Add("切换前请正常退出 Codex；新增和查看仍可使用。");
         }
         foreach (var warning in snapshot.Diagnostics.Warnings.Where(w =>
-            FrameworkCompatibility.Contains(w, "CODEX_HOME", StringComparison.Ordinal) || FrameworkCompatibility.Contains(w, "profile", StringComparison.Ordinal)))
+            w.Contains("CODEX_HOME", StringComparison.Ordinal) || w.Contains("profile", StringComparison.Ordinal)))
         {
             statusIssues.Add(warning);
         }
@@ -640,7 +640,7 @@ public sealed class EngineSwitchboardCoreAdapter : ISwitchboardCore
             !snapshot.Diagnostics.ConfigurationSupported ||
             !snapshot.Diagnostics.AuthenticationSupported ||
             snapshot.Diagnostics.RuntimeState == DesktopRuntimeState.Unknown ||
-            snapshot.Diagnostics.Warnings.Any(w => FrameworkCompatibility.Contains(w, "CODEX_HOME", StringComparison.Ordinal) || FrameworkCompatibility.Contains(w, "profile", StringComparison.Ordinal));
+            snapshot.Diagnostics.Warnings.Any(w => w.Contains("CODEX_HOME", StringComparison.Ordinal) || w.Contains("profile", StringComparison.Ordinal));
         InstallationIssue? installationIssue = snapshot.Diagnostics.InstallationConfirmed ? null
             : new InstallationIssue(
                 snapshot.Diagnostics.InstallationMissing
@@ -661,7 +661,7 @@ public sealed class EngineSwitchboardCoreAdapter : ISwitchboardCore
         {
             // An older preview for the same operation is discarded in the core before it is
             // replaced, so each operation key maps to at most one live preview.
-            if (FrameworkCompatibility.Remove(_pendingPreviews, operation, out var oldId))
+            if (_pendingPreviews.Remove(operation, out var oldId))
             {
                 _engine.DiscardPreview(oldId);
             }
@@ -681,7 +681,7 @@ public sealed class EngineSwitchboardCoreAdapter : ISwitchboardCore
     {
         lock (_previewGate)
         {
-            if (FrameworkCompatibility.Remove(_pendingPreviews, operation, out var id))
+            if (_pendingPreviews.Remove(operation, out var id))
             {
                 _engine.DiscardPreview(id);
             }
@@ -710,7 +710,7 @@ public sealed class EngineSwitchboardCoreAdapter : ISwitchboardCore
     {
         lock (_previewGate)
         {
-            if (FrameworkCompatibility.Remove(_pendingPreviews, operation, out id))
+            if (_pendingPreviews.Remove(operation, out id))
             {
                 return true;
             }

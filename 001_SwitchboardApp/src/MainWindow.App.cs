@@ -31,7 +31,7 @@ namespace Switchboard.App
                     // fresh profile.
                     Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
                     var suffix = error is null ? "" : $" | {error.GetType().Name} | 0x{error.HResult:X8}";
-                    File.AppendAllText(LogPath, $"{DateTimeOffset.Now:O} | PID {FrameworkCompatibility.ProcessId} | {stage}{suffix}{Environment.NewLine}");
+                    File.AppendAllText(LogPath, $"{DateTimeOffset.Now:O} | PID {Environment.ProcessId} | {stage}{suffix}{Environment.NewLine}");
                 }
             }
             catch (IOException) { /* Diagnostics must never hide the original startup failure. */ }

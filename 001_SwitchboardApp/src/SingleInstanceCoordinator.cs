@@ -7,6 +7,7 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Text;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
@@ -36,7 +37,7 @@ namespace Switchboard.App
             _user = current.User ?? throw new InvalidOperationException("Windows user unavailable");
             // The key mixes the user SID and session id, so each user in each session gets its own
             // primary; a fixture scope adds a suffix so tests get a separate instance.
-            var key = FrameworkCompatibility.InstanceKey(
+            var key = InstanceKey(
                 _user.Value + ":" + Process.GetCurrentProcess().SessionId + (fixtureScope is null ? "" : ":fixture:" + fixtureScope));
             _pipeName = "SwitchDeck-" + key;
             // The Local\ prefix keeps the mutex inside the current session, matching the session
@@ -47,6 +48,17 @@ namespace Switchboard.App
             try { IsPrimary = _mutex.WaitOne(0); }
             catch (AbandonedMutexException) { IsPrimary = true; }
             if (IsPrimary) _ = Task.Run(ListenAsync);
+        }
+
+        private static string InstanceKey(string identity)
+        {
+            using (var sha = SHA256.Create())
+            {
+                // SHA-256 gives 32 bytes, so the result is always 64 uppercase hex characters once
+                // the dashes are removed.
+                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(identity)))
+                    .Replace("-", "");
+            }
         }
 
         public async Task ActivateExistingAsync()
@@ -98,7 +110,7 @@ namespace Switchboard.App
                     using var cancellation = handshake.Token.Register(pipe.Dispose);
                     using var reader = new StreamReader(pipe, Encoding.UTF8, true, 1024, true);
                     using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 1024, true) { AutoFlush = true };
-                    await writer.WriteLineAsync(FrameworkCompatibility.ProcessId.ToString());
+                    await writer.WriteLineAsync(Environment.ProcessId.ToString());
                     // Anything other than "activate" drops this client, and the next loop pass
                     // opens a fresh pipe.
                     if (await reader.ReadLineAsync() != "activate") continue;
