@@ -61,12 +61,12 @@ internal static class SavedProfileConfig
         // Official login (true) conflicts with a forced "api" login.
         if (relayOfficialLogin == false
             && (existing.ContainsKey("forced_chatgpt_workspace_id")
-                || existing.TryGetValue("forced_login_method", out var current2)
-                && current2 is string login && login == "chatgpt"))
+                || existing.TryGetValue("forced_login_method", out var guestForced)
+                && guestForced is string guestLogin && guestLogin == "chatgpt"))
             throw new InvalidDataException("当前策略要求官方登录，无法使用游客模式；未改变登录策略。");
         if (relayOfficialLogin == true
-            && existing.TryGetValue("forced_login_method", out var forced2)
-            && forced2 is string method2 && method2 == "api")
+            && existing.TryGetValue("forced_login_method", out var officialForced)
+            && officialForced is string officialLogin && officialLogin == "api")
             throw new InvalidDataException("当前策略只允许 API 登录，无法启用官方登录；未改变登录策略。");
         // When the saved profile names no provider and the current one is already the default
         // "openai", nothing needs to change. A copy is returned so the caller never shares the
@@ -566,8 +566,8 @@ internal static class SavedProfileConfig
         // Top-level keys must come before the first table header; after it, they would belong to
         // that table.
         var topLevelInsert = document.Tables.Any() ? document.Tables.First().OpenBracket.Span.Offset : text.Length;
-        var prefix2 = topLevelInsert > 0 && text[topLevelInsert - 1] != '\n' ? newLine : "";
-        return Apply(text, new Edit(topLevelInsert, 0, prefix2 + string.Join(".", path.Select(Key)) + " = " + Scalar(value) + newLine));
+        var topLevelPrefix = topLevelInsert > 0 && text[topLevelInsert - 1] != '\n' ? newLine : "";
+        return Apply(text, new Edit(topLevelInsert, 0, topLevelPrefix + string.Join(".", path.Select(Key)) + " = " + Scalar(value) + newLine));
     }
 
     internal static string SetValues(string text, params (string[] Path, object? Value)[] values)
@@ -648,10 +648,10 @@ internal static class SavedProfileConfig
         }
         // A standard key is removed as its whole line, including the newline, so no blank line is
         // left behind.
-        var lineStart2 = text.LastIndexOf('\n', Math.Max(0, entry.Syntax.Key.Span.Offset - 1));
-        lineStart2 = lineStart2 < 0 ? 0 : lineStart2 + 1;
-        var lineEnd2 = LineEnd(text, entry.Syntax.Value.Span.Offset + entry.Syntax.Value.Span.Length);
-        return Apply(text, new Edit(lineStart2, lineEnd2 - lineStart2, ""));
+        var keyLineStart = text.LastIndexOf('\n', Math.Max(0, entry.Syntax.Key.Span.Offset - 1));
+        keyLineStart = keyLineStart < 0 ? 0 : keyLineStart + 1;
+        var keyLineEnd = LineEnd(text, entry.Syntax.Value.Span.Offset + entry.Syntax.Value.Span.Length);
+        return Apply(text, new Edit(keyLineStart, keyLineEnd - keyLineStart, ""));
     }
 
     private static int LineEnd(string text, int offset)
