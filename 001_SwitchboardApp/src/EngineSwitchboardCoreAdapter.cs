@@ -316,8 +316,8 @@ public sealed class EngineSwitchboardCoreAdapter : ISwitchboardCore
             {
                 AddRelayOperation add => SimplePreview("保存当前档案", "加密保存当前完整 Auth / Config，不修改原文件。",
                     new PreviewRow("名称", "—", add.DisplayName)),
-                AddAccountOperation operation1 => SimplePreview("保存当前账号为新账号", "保存当前账号为新账号，不修改 Codex 当前文件。",
-                    new PreviewRow("名称", "—", operation1.DisplayName)),
+                AddAccountOperation add => SimplePreview("保存当前账号为新账号", "保存当前账号为新账号，不修改 Codex 当前文件。",
+                    new PreviewRow("名称", "—", add.DisplayName)),
                 RefreshAccountOperation refresh => SimplePreview("更新当前档案", "保存当前完整 Auth / Config 到指定账号，保留档案 ID。",
                     new PreviewRow("账号", refresh.DisplayName, "保存 Auth / Config"),
                     snapshot.Diagnostics.AuthenticationSupported && snapshot.Diagnostics.ConfigurationSupported
