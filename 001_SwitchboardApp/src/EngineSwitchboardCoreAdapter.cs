@@ -173,16 +173,16 @@ public sealed class EngineSwitchboardCoreAdapter : ISwitchboardCore
                     _pendingModelSyncs.Remove(key);
                 }
                 _pendingModelSyncs.Remove(operation);
-                // The 8388608-byte check runs after this operation's old entry is removed, so a
+                const int maxPending = 20;
+                const long maxPendingBytes = 8L * 1024 * 1024;
+                // The maxPendingBytes check runs after this operation's old entry is removed, so a
                 // catalog too large to hold leaves no stale pending result behind and the saved
                 // catalog stays as it was.
-                if (result.ModelIds.Sum(id => (long)Encoding.UTF8.GetByteCount(id)) > 8388608)
+                if (result.ModelIds.Sum(id => (long)Encoding.UTF8.GetByteCount(id)) > maxPendingBytes)
                 {
                     return new OperationPreview(false, "目录超出容量限制", "请缩小目录后重新同步。",
                         Array.Empty<PreviewRow>(), "原目录保留。");
                 }
-                const int maxPending = 20;
-                const long maxPendingBytes = 8L * 1024 * 1024;
                 // Evicts from the front of the dictionary until there are fewer than 20 pending
                 // syncs and the new result fits in 8 MiB together with the rest; for example, with
                 // 7 MiB already held and a 2 MiB result, entries are dropped until at most 6 MiB

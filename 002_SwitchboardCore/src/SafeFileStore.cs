@@ -10,7 +10,7 @@ namespace Switchboard.Core
     /// </summary>
     internal sealed class SafeFileStore
     {
-        private const int MaxFileBytes = 16 * 1024 * 1024;
+        internal const int MaxFileBytes = 16 * 1024 * 1024;
         private readonly HashSet<string> _names;
 
         public SafeFileStore(string root, IEnumerable<ManagedFileDescriptor> files)
