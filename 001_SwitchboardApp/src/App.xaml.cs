@@ -93,8 +93,8 @@ namespace Switchboard.App
 
                 StartupDiagnostics.Write("real.create.begin");
                 var core = new EngineSwitchboardCoreAdapter(SwitchboardEngine.CreateDefault());
-                // Kept only if the adapter is disposable, so it can be released on exit.
-                _coreLifetime = core as IDisposable;
+                // Kept so the adapter can be released on exit.
+                _coreLifetime = core;
                 StartupDiagnostics.Write("core.ready");
                 MainWindow = new MainWindow(core);
                 Tray.SetWindow(MainWindow);
