@@ -1,10 +1,7 @@
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
-using System.Windows.Input;
-using Switchboard.Core;
 
 namespace Switchboard.App
 {

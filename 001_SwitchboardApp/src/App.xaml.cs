@@ -1,7 +1,5 @@
 using System;
-using System.Net.Http;
 using System.Windows;
-using System.Windows.Threading;
 using Switchboard.Core;
 
 namespace Switchboard.App

@@ -1,7 +1,5 @@
 namespace Switchboard.App;
 
-using Switchboard.Core;
-
 /// <summary>
 /// Each record passes a fixed kebab-case name to SwitchboardOperation.
 /// </summary>

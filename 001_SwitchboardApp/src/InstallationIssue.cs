@@ -1,8 +1,3 @@
-using System.Security.Cryptography;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Highlighting;
-using Microsoft.Win32;
-
 namespace Switchboard.App
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using Switchboard.App;
-using Switchboard.Core;
 using Switchboard.Stubs;
 using Xunit;
 

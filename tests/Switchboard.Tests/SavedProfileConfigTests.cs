@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using Switchboard.Core;
 using Tomlyn;
 using Tomlyn.Model;
